@@ -738,10 +738,9 @@ namespace LiveUpdateComLib
             string key;
             try
             {
-                // The first exported licence slot takes priority. The "lic1" name matches the
-                // "Lic1" value written by p_ExportLicenses, because registry value names are
-                // case-insensitive.
-                key = Subroutines.GetCurrentUserString("Software\\Pelbenor Micro\\LiveUpdate", "lic1");
+                // The first exported licence slot, "Lic1" as p_ExportLicenses writes it, takes
+                // priority.
+                key = Subroutines.GetCurrentUserString("Software\\Pelbenor Micro\\LiveUpdate", "Lic1");
                 if (key.Length > 0) return key;
 
                 // Add support also for demo licences:
