@@ -54,13 +54,14 @@ namespace Stubs
                 XmlDocument request = new XmlDocument();
                 request.Load(context.Request.InputStream);
                 XmlNode call = request.SelectSingleNode("/*/*[local-name()='Body']/*");
+                string operation = call.LocalName;
                 XmlNode key = call.SelectSingleNode(".//*[local-name()='LicenseKey' or local-name()='LICENSEKEY']");
-                Console.WriteLine(call.LocalName + " " + (key == null ? "" : key.InnerText));
+                Console.WriteLine(operation + " " + (key == null ? "" : key.InnerText));
 
                 string result;
-                if (call.LocalName == "IsLicenseValid")
+                if (operation == "IsLicenseValid")
                     result = "false";
-                else if (call.LocalName == "GetNewLicenc")
+                else if (operation == "GetNewLicenc")
                     result = "";
                 else
                 {
@@ -71,8 +72,8 @@ namespace Stubs
 
                 byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>"
                     + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>"
-                    + "<" + call.LocalName + "Response xmlns=\"http://tempuri.org/\"><" + call.LocalName + "Result>" + result
-                    + "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>");
+                    + "<" + operation + "Response xmlns=\"http://tempuri.org/\"><" + operation + "Result>" + result
+                    + "</" + operation + "Result></" + operation + "Response></soap:Body></soap:Envelope>");
                 context.Response.ContentType = "text/xml; charset=utf-8";
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
