@@ -13,6 +13,7 @@ public class IxveRexTests
         Assert.True(new ixveRex("01.02.03") == new ixveRex("1.2.3"));
         Assert.True(new ixveRex("1.2.3").Equals(new ixveRex("1.2.3")));
         Assert.False(new ixveRex("1.2.3").Equals(new ixveRex("1.3.2")));
+        Assert.False(new ixveRex("1.2.3").Equals(null));
         Assert.Equal("1.2.3", new ixveRex("01.02.03").ToString());
 
         ixveRex none = null;

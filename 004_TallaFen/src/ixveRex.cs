@@ -52,8 +52,8 @@ namespace TallaFen
 		public override bool Equals(object obj)
 		{
 			// Equality rests on the packed hash, so versions equal here exactly when their packed
-			// numbers match.
-			return (obj.GetType() == this.GetType() && GetHashCode() == obj.GetHashCode());
+			// numbers match. Null is never equal.
+			return (obj != null && obj.GetType() == this.GetType() && GetHashCode() == obj.GetHashCode());
 		}
 
 		/// <summary>
