@@ -2,11 +2,14 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Xml;
 using LiveUpdateComLib;
 using Microsoft.Win32;
 using MivaFen;
 using Stubs;
+using SysTrayLiveUpdate;
 using TallaFen;
 using Xunit;
 
@@ -14,7 +17,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// LiveUpdateCom against the stand-in service, started on the port that the tests' config names.
+/// LiveUpdateCom, and the tray program that uses it, against the stand-in service, started on the
+/// port that the tests' config names.
 /// The stand-in refuses every licence.
 /// </summary>
 public class LiveUpdateComTests : IDisposable
@@ -117,5 +121,24 @@ public class LiveUpdateComTests : IDisposable
         Assert.False(com.AdminShouldUpdate);
         Assert.StartsWith("Error in AdminShouldUpdate:", com.LastErrorMessage);
         Assert.Equal(com.LastErrorMessage, File.ReadAllLines(AppDataFile("LUComLog.txt")).Last());
+    }
+
+    [Fact]
+    public void TrayCheckThatThrowsFreesTheUpdaterAndRestartsTheTimers()
+    {
+        // frmSystray runs these handlers from its check timer, its "Se etter nye oppdateringer"
+        // menu item and its closing. Needs a display.
+        frmSystray tray = new frmSystray();
+        Action<string> call = handler => typeof(frmSystray).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, new object[] { null, null });
+        Func<string, object> field = name => typeof(frmSystray).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+        foreach (string handler in new[] { "timerLiveUpdate_Tick", "seEtterNyeOppdateringerToolStripMenuItem_Click" })
+        {
+            call(handler);
+            Assert.False((bool)field("m_isBusyChecking"));
+            Assert.True(((Timer)field("timerLiveUpdate")).Enabled);
+        }
+        Assert.True(((Timer)field("timerSystemVersion")).Enabled);
+        call("frmSystray_FormClosing");
+        tray.Dispose();
     }
 }

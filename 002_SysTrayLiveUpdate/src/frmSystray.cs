@@ -62,7 +62,15 @@ namespace SysTrayLiveUpdate
                 timerLiveUpdate.Interval = m_currInterval;
 
                 // setter invertalet fra LiveUpdate.xml. Om null, settes til 24 timer
-                m_currInterval = m_Liveupdate.UpdateInterval * 60 * 1000;
+                try
+                {
+                    m_currInterval = m_Liveupdate.UpdateInterval * 60 * 1000;
+                }
+                catch
+                {
+                    // An interval that can't be read counts as none, so the rest is still set.
+                    m_currInterval = 0;
+                }
                 // UpdateInterval is in minutes. For example, 30 gives 30 * 60 * 1000 = 1,800,000
                 // ms. A value of 0 falls back to 24 hours (86,400,000 ms).
                 if (m_currInterval == 0)
@@ -122,10 +130,12 @@ namespace SysTrayLiveUpdate
                     timerSystemVersion.Interval = 1 * 60 * 60 * 1000;
                     timerSystemVersion.Enabled = true;
 
-                    System.Diagnostics.Process p = new System.Diagnostics.Process();
-                    p.StartInfo.FileName = "GarriLinClient.exe";
-                    p.StartInfo.UseShellExecute = false;
-                    p.Start();
+                    using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                    {
+                        p.StartInfo.FileName = "GarriLinClient.exe";
+                        p.StartInfo.UseShellExecute = false;
+                        p.Start();
+                    }
                 }
             }
             catch (Exception e)
@@ -426,7 +436,7 @@ namespace SysTrayLiveUpdate
             try
             {
                 // Both timers are stopped so that a periodic check or a system warning cannot run
-                // during the manual check. ResponseReady restarts them.
+                // during the manual check. ResponseReady, or the catch below, restarts them.
                 timerSystemVersion.Enabled = false;
                 timerLiveUpdate.Enabled = false;
                 // Marks the check as user-initiated, so a "no update" result is shown instead of
@@ -439,6 +449,14 @@ namespace SysTrayLiveUpdate
             }
             catch
             {
+                // A check that throws raises no ResponseReady, so what it would restart is
+                // restarted here.
+                m_isBusyChecking = false;
+                m_isEnforcedCheck = false;
+                p_SetIconNormal();
+                timerLiveUpdate.Interval = m_currInterval;
+                timerLiveUpdate.Enabled = true;
+                timerSystemVersion.Enabled = true;
             }
         }
         private void iconSystray_BalloonTipClicked(object sender, EventArgs e)
@@ -464,8 +482,8 @@ namespace SysTrayLiveUpdate
         #endregion
 
         /// <summary>
-        /// The timer is disabled until ResponseReady re-enables it, so a slow check is never
-        /// started a second time on top of a pending one.
+        /// The timer is disabled until ResponseReady, or a check that throws, re-enables it, so a
+        /// slow check is never started a second time on top of a pending one.
         /// </summary>
         private void timerLiveUpdate_Tick(object sender, EventArgs e)
         {
@@ -478,6 +496,12 @@ namespace SysTrayLiveUpdate
             }
             catch
             {
+                // A check that throws raises no ResponseReady: the updater is freed and the check
+                // re-armed at the configured interval here.
+                m_isBusyChecking = false;
+                p_SetIconNormal();
+                timerLiveUpdate.Interval = m_currInterval;
+                timerLiveUpdate.Enabled = true;
             }
         }
 
