@@ -16,10 +16,12 @@ namespace LiveUpdateComLib
         /// <returns></returns>
         public static string GetCurrentUserString(string path, string valuename)
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(path);
-            // A missing key or value both read as "".
-            if (key == null) return "";
-            return key.GetValue(valuename, "").ToString();
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path))
+            {
+                // A missing key or value both read as "".
+                if (key == null) return "";
+                return key.GetValue(valuename, "").ToString();
+            }
         }
 
 
@@ -30,10 +32,12 @@ namespace LiveUpdateComLib
         /// <param name="valuename"></param>
         public static void DeleteCurrentUserString(string path, string valuename)
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true);
-            // Throws NullReferenceException when the key does not exist. The caller in
-            // p_ExportLicenses swallows it.
-            key.DeleteValue(valuename, false);
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true))
+            {
+                // Throws NullReferenceException when the key does not exist. The caller in
+                // p_ExportLicenses swallows it.
+                key.DeleteValue(valuename, false);
+            }
         }
 
         /// <summary>
@@ -48,9 +52,11 @@ namespace LiveUpdateComLib
                 {
                     // Infers a 64-bit OS from the vendor key under Wow6432Node, so it is false on
                     // a 64-bit machine without that key.
-                    RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Pelbenor Micro");
-                    if (key != null)
-                        return true;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Pelbenor Micro"))
+                    {
+                        if (key != null)
+                            return true;
+                    }
                 }
                 catch { }
                 return false;
@@ -84,6 +90,7 @@ namespace LiveUpdateComLib
                             retval.Add(valuename, key.GetValue(valuename).ToString());
                         }
                     }
+                    key.Close();
                 }
                 return retval;
 
@@ -103,12 +110,14 @@ namespace LiveUpdateComLib
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(path);
-                if (key != null)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
                 {
-                    if (key.GetValue(valuename) != null)
+                    if (key != null)
                     {
-                        return key.GetValue(valuename).ToString();
+                        if (key.GetValue(valuename) != null)
+                        {
+                            return key.GetValue(valuename).ToString();
+                        }
                     }
                 }
             }
@@ -175,12 +184,13 @@ namespace LiveUpdateComLib
             // Safe convert variant to int. return 0 if error
             try
             {
-                // Convert.ToInt32 on null returns 0. An InvalidCastException, for a
-                // non-convertible object, still propagates.
+                // Convert.ToInt32 on null returns 0, and so does the catch for values that are not
+                // numbers, too large, or not convertible at all.
                 return Convert.ToInt32(value);
             }
             catch (OverflowException) { return 0; }
             catch (FormatException) { return 0; }
+            catch (InvalidCastException) { return 0; }
         }
 
     }
