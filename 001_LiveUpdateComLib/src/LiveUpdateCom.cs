@@ -31,10 +31,16 @@ namespace LiveUpdateComLib
         private string m_lastSetupURL = "";
         private bool m_SpecialUpdateRequested = false;
         /// <summary>
-        /// The query from the last RequestUpdate. It is resent when handling the completed response
-        /// fails.
+        /// The query from the last RequestUpdate or RequestSpecialUpdate. It is resent once when
+        /// handling the completed response fails.
         /// </summary>
         private System.Xml.XmlNode m_Update_xmlnode = null;
+        private bool m_UpdateResent = false;
+        /// <summary>
+        /// The context of the thread that made the last GetUpdate request, where ResponseReady is
+        /// raised for its completion.
+        /// </summary>
+        private System.Threading.SynchronizationContext m_RequestContext = null;
         public delegate void ResponseReadyDelegate(bool Success);
 
         /// <summary>
@@ -347,12 +353,11 @@ namespace LiveUpdateComLib
             // Get last version. (the version that are recommended from the server)
             ixveRex lastver = (ixveRex) GetLastVersion();
             // A null result can come from an empty VERSION node or from a null response.
-            // ResponseReady is then raised synchronously, with no handler check, so it throws if
-            // nobody has subscribed.
+            // ResponseReady is then raised synchronously, when anyone has subscribed.
             if (lastver == null)
             {
                 p_ReportError("ExistNewVersion", "Could not get last version from server.", true);
-                ResponseReady(false);
+                if (ResponseReady != null) ResponseReady(false);
             }
             else
             {
@@ -410,7 +415,7 @@ namespace LiveUpdateComLib
                     // the GetUpdate completion.
                     RequestUpdate (VerInUse);
                 }
-                else ResponseReady(false);
+                else if (ResponseReady != null) ResponseReady(false);
             }
 
         }
@@ -439,10 +444,7 @@ namespace LiveUpdateComLib
                 // GetUpdate.
                 m_serviceref.Abort();
 
-                m_serviceref.GetUpdateAsync(QueryXml);
-                // Stored only after the async call starts. The completion handler resends it if
-                // processing fails.
-                m_Update_xmlnode = QueryXml;
+                this.p_StartGetUpdate(QueryXml);
             }
             catch (Exception e)
             {
@@ -515,9 +517,10 @@ namespace LiveUpdateComLib
                 // A file list replaces the UPDATETOVERSION element in the query, so ToVersion is
                 // not sent here.
                 QueryXml = this.p_BuildQueryXml(ToVersion, FileList, false);
-                m_serviceref.GetUpdateAsync(QueryXml);
                 // Tells the completion handler to skip the setup-lock polling for this response.
+                // Set before the call, since the completion may run before the call returns.
                 m_SpecialUpdateRequested = true;
+                this.p_StartGetUpdate(QueryXml);
             }
             catch (Exception e)
             {
@@ -573,9 +576,10 @@ namespace LiveUpdateComLib
                 }
                 else
                 {
-                    // Blocks the completion thread, polling every 10 s, until the server reports
-                    // the setup unlocked or timed out. There is no client-side limit on the wait.
-                    // An unlocked answer sets success to true even when no URL was found.
+                    // Blocks the completion thread, a pool thread, polling every 10 s, until the
+                    // server reports the setup unlocked or timed out. There is no client-side limit
+                    // on the wait. An unlocked answer sets success to true even when no URL was
+                    // found.
                     while (true)
                     {
                         System.Xml.XmlNode lockStatus = m_serviceref.IsSetupLockedXML(aMsg);
@@ -599,21 +603,55 @@ namespace LiveUpdateComLib
                         }
                     } // wait for setup to be unlocked
                 } // else wait for setup to be unlocked (if not special update)
-                // Raised with no null check. A missing subscriber throws and falls into the retry
-                // catch below.
-                ResponseReady(success);
+                p_RaiseResponseReady(success);
             } // try 
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure in handling, including an exception thrown by a ResponseReady
-                // subscriber, aborts and resends the stored query, so the handler can run again
-                // for the same request.
+                // Any failure in handling, including a failed call and an exception thrown by a
+                // ResponseReady subscriber, aborts and resends the stored query once, so the
+                // handler can run again for the same request. A second failure is reported.
                 m_serviceref.Abort();
-                m_serviceref.GetUpdateAsync(m_Update_xmlnode);
+                if (!m_UpdateResent)
+                {
+                    m_UpdateResent = true;
+                    m_serviceref.GetUpdateAsync(m_Update_xmlnode);
+                }
+                else
+                {
+                    p_ReportError("m_serviceref_GetUpdateCompleted", ex.GetBaseException().Message, true);
+                    p_RaiseResponseReady(false);
+                }
             }
         }
         
         // ---------------------------  private ----------------------------
+
+        /// <summary>
+        /// Starts GetUpdate for the query, stored first, since the completion may run before the
+        /// call returns, and resent once if handling it fails. The call is started without this
+        /// thread's context, so the completion, which may wait for the setup lock, runs on a pool
+        /// thread and not on the caller's (UI) thread. ResponseReady goes back to that context.
+        /// </summary>
+        private void p_StartGetUpdate(System.Xml.XmlNode QueryXml)
+        {
+            m_Update_xmlnode = QueryXml;
+            m_UpdateResent = false;
+            m_RequestContext = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            m_serviceref.GetUpdateAsync(QueryXml);
+            System.Threading.SynchronizationContext.SetSynchronizationContext(m_RequestContext);
+        }
+
+        /// <summary>
+        /// Raises ResponseReady, when anyone has subscribed, on the context of the thread that made
+        /// the request, where it has one.
+        /// </summary>
+        private void p_RaiseResponseReady(bool success)
+        {
+            if (ResponseReady == null) return;
+            if (m_RequestContext == null) ResponseReady(success);
+            else m_RequestContext.Send(delegate { ResponseReady(success); }, null);
+        }
 
         /// <summary>
         /// Export licenses from service response. 
@@ -770,8 +808,8 @@ namespace LiveUpdateComLib
 
 
             if (ToVersion.Length == 0) ToVersion = "1.0.0"; 
-            // Values are concatenated without escaping. A key or file name containing "<" or "&"
-            // makes LoadXml below throw.
+            // The key and versions are concatenated without escaping, so a key containing "<" or
+            // "&" makes LoadXml below throw. File names are escaped.
             string XMLstr = "<LiveUpdate><LICENSEKEY>" + m_CurrentLicenceKey + "</LICENSEKEY>";
             
             if (FileList != null)
@@ -779,7 +817,7 @@ namespace LiveUpdateComLib
                 XMLstr += "<Files>";
                 foreach (string str in FileList)
                 {
-                    XMLstr += "<File>" + str + "</File>";
+                    XMLstr += "<File>" + System.Security.SecurityElement.Escape(str) + "</File>";
                 }
                 XMLstr += "</Files>";
             }
