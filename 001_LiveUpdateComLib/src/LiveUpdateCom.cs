@@ -578,8 +578,7 @@ namespace LiveUpdateComLib
                 {
                     // Blocks the completion thread, a pool thread, polling every 10 s, until the
                     // server reports the setup unlocked or timed out. There is no client-side limit
-                    // on the wait. An unlocked answer sets success to true even when no URL was
-                    // found.
+                    // on the wait. After an unlocked answer, success is whether a URL was found.
                     while (true)
                     {
                         System.Xml.XmlNode lockStatus = m_serviceref.IsSetupLockedXML(aMsg);
@@ -598,7 +597,7 @@ namespace LiveUpdateComLib
                         }
                         else
                         {
-                            success = true;
+                            success = (aMsg.Length > 0);
                             break; // jump out when setup is unlocked.
                         }
                     } // wait for setup to be unlocked
