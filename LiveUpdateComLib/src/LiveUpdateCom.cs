@@ -96,9 +96,9 @@ namespace LiveUpdateComLib
                     // Fetches lazily, which means reading this property can make network calls and
                     // write to the registry.
                     if (m_LastVersionFromService == "") GetLastVersion();
-                    ixveRex LastVer = new ixveRex(m_LastVersionFromService);
-                    ixveRex SysVer  = new ixveRex(SystemVersion);
-                    // When SystemVersion is empty, the ixveRex constructor may throw. The catch
+                    VersionNumber LastVer = new VersionNumber(m_LastVersionFromService);
+                    VersionNumber SysVer  = new VersionNumber(SystemVersion);
+                    // When SystemVersion is empty, the VersionNumber constructor may throw. The catch
                     // below then turns that into false, so a missing system version reads as "no
                     // update".
                     if (LastVer > SysVer)
@@ -229,10 +229,10 @@ namespace LiveUpdateComLib
         public object GetLastVersion()
         {
             string lastVer = this.GetLastVersionString();
-            // An empty version returns null instead of a ixveRex, and ExistNewVersion treats
+            // An empty version returns null instead of a VersionNumber, and ExistNewVersion treats
             // null as failure.
             if (lastVer.Length > 0)
-                return new ixveRex(lastVer);
+                return new VersionNumber(lastVer);
             else
                 return null; 
         }
@@ -351,7 +351,7 @@ namespace LiveUpdateComLib
 
             p_ResetErrors();
             // Get last version. (the version that are recommended from the server)
-            ixveRex lastver = (ixveRex) GetLastVersion();
+            VersionNumber lastver = (VersionNumber) GetLastVersion();
             // A null result can come from an empty VERSION node or from a null response.
             // ResponseReady is then raised synchronously, when anyone has subscribed.
             if (lastver == null)
@@ -373,7 +373,7 @@ namespace LiveUpdateComLib
                 // server's recommendation, and ask the server to update to that version.
                 if (SysVer.Length > 0)
                 {
-                    ixveRex InstVer = new ixveRex(SysVer);
+                    VersionNumber InstVer = new VersionNumber(SysVer);
                     if (InstVer != null)
                     {
                         if (UserIsAdmin == false)
@@ -390,17 +390,17 @@ namespace LiveUpdateComLib
                 // matches the value name "M12".
                 foreach (string key in LicMod.Keys)
                 {
-                    ixveRex inVer;
+                    VersionNumber inVer;
     
                     if (vers.ContainsKey("M" + key))
                     {
-                        inVer = new ixveRex(vers["M" + key]);
+                        inVer = new VersionNumber(vers["M" + key]);
                     }
                     else
                     {
                         // A licensed module with no registry entry is treated as version 3.0.0, so
                         // it triggers an update only when the target version is higher than that.
-                        inVer = new ixveRex("3.0.0");
+                        inVer = new VersionNumber("3.0.0");
                     }
                     if (inVer < lastver)
                     {

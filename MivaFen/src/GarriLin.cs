@@ -86,23 +86,23 @@ namespace MivaFen
             return setup;
         }
 
-        public ixveRex GetCurrentlyInstalledMinVersion()
+        public VersionNumber GetCurrentlyInstalledMinVersion()
         {
             Dictionary<String, String> modules = com.GetModulesFromLicense();
             Dictionary<String, String> programs = com.GetModuleVersions();
-            ixveRex result = null;
-            ixveRex ver = null;
+            VersionNumber result = null;
+            VersionNumber ver = null;
 
             foreach (KeyValuePair<String, String> kv in modules)
             {
                 String key = null;
                 if (programs.TryGetValue("M" + kv.Key, out key))
                 {
-                    ver = new ixveRex(key);
+                    ver = new VersionNumber(key);
                 }
                 else
                 {
-                    ver = new ixveRex("0.0.0");
+                    ver = new VersionNumber("0.0.0");
                 }
 
                 if (result == null)
@@ -120,23 +120,23 @@ namespace MivaFen
             }
             return result;
         }
-        public ixveRex GetCurrentlyInstalledMaxVersion()
+        public VersionNumber GetCurrentlyInstalledMaxVersion()
         {
             Dictionary<String, String> modules = com.GetModulesFromLicense();
             Dictionary<String, String> programs = com.GetModuleVersions();
-            ixveRex result = null;
-            ixveRex ver = null;
+            VersionNumber result = null;
+            VersionNumber ver = null;
 
             foreach (KeyValuePair<String, String> kv in modules)
             {
                 String key = null;
                 if (programs.TryGetValue("M" + kv.Key, out key))
                 {
-                    ver = new ixveRex(key);
+                    ver = new VersionNumber(key);
                 }
                 else
                 {
-                    ver = new ixveRex("0.0.0");
+                    ver = new VersionNumber("0.0.0");
                 }
 
                 if (result == null)

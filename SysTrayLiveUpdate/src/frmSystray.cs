@@ -268,8 +268,8 @@ namespace SysTrayLiveUpdate
                         continue;
 
                     string modVersion = moduleVersions[mod];
-                    ixveRex currentVersion = new ixveRex(modVersion);
-                    ixveRex systemVer = new ixveRex(systemVersion);
+                    VersionNumber currentVersion = new VersionNumber(modVersion);
+                    VersionNumber systemVer = new VersionNumber(systemVersion);
 
                     if (systemVer > currentVersion)               
                     {

@@ -3,9 +3,9 @@ using System;
 namespace TallaFen
 {
 	/// <summary>
-	/// Helperklasse for st¿tte mot diverse versjonsnummer og versjons-sammenligninger.
+	/// Helperklasse for støtte mot diverse versjonsnummer og versjons-sammenligninger.
 	/// </summary>
-	public class ixveRex : IComparable
+	public class VersionNumber : IComparable
 	{
 		#region private members
 
@@ -61,7 +61,7 @@ namespace TallaFen
 		///	xx.xx.xx, hvor xx er 2 siffret nummer.
 		/// </summary>
 		/// <param name="v">Versjonsnummeret som skal legges til egneskapen</param>
-		public ixveRex(string v)
+		public VersionNumber(string v)
 		{
 			try
 			{
@@ -83,7 +83,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er større enn v2, ellers false</returns>
-		public static bool operator>(ixveRex v1, ixveRex V2)
+		public static bool operator>(VersionNumber v1, VersionNumber V2)
 		{
 			// Both operands must be non-null: a null v1 fails on the call, and a null V2 makes
 			// CompareTo throw.
@@ -96,7 +96,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er mindre enn v2, ellers false</returns>
-		public static bool operator<(ixveRex v1, ixveRex V2)
+		public static bool operator<(VersionNumber v1, VersionNumber V2)
 		{
 			IComparable comparable = v1 as IComparable;
 			return (comparable.CompareTo(V2) < 0);
@@ -107,7 +107,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er større enn eller lik v2, ellers false</returns>
-		public static bool operator >=(ixveRex v1, ixveRex V2)
+		public static bool operator >=(VersionNumber v1, VersionNumber V2)
 		{
 			IComparable comparable = v1 as IComparable;
 			return (comparable.CompareTo(V2) >= 0);
@@ -119,7 +119,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er mindre enn eller lik v2, ellers false</returns>
-		public static bool operator <=(ixveRex v1, ixveRex V2)
+		public static bool operator <=(VersionNumber v1, VersionNumber V2)
 		{
 			IComparable comparable = v1 as IComparable;
 			return (comparable.CompareTo(V2) <= 0);
@@ -130,7 +130,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er det samme som v2, ellers false</returns>
-		public static bool operator ==(ixveRex v1, ixveRex V2)
+		public static bool operator ==(VersionNumber v1, VersionNumber V2)
 		{
 			// Nulls are handled by reference before comparing, so two nulls are equal and the
 			// comparison only sees non-null operands.
@@ -149,7 +149,7 @@ namespace TallaFen
 		/// <param name="v1">Egenskap 1, til venstre for operator</param>
 		/// <param name="V2">Egenskap 2, til høyre for operator</param>
 		/// <returns>True hvis v1 er munligvis forskjellig fra v2, ellers false</returns>
-		public static bool operator !=(ixveRex v1, ixveRex V2)
+		public static bool operator !=(VersionNumber v1, VersionNumber V2)
 		{
 			// Mirrors the null handling of == so that != is always its exact negation.
 			if ((object)v1 == null)
@@ -169,9 +169,9 @@ namespace TallaFen
 		/// <returns>0,-1 eller 1 som et resultat av en semmenlikning</returns>
 		public int CompareTo(object obj)
 		{
-			if (obj is ixveRex)
+			if (obj is VersionNumber)
 			{
-				ixveRex v = (ixveRex)obj;
+				VersionNumber v = (VersionNumber)obj;
 				// Compares numerically part by part, main first: 1.10.0 is greater than 1.9.0,
 				// unlike a text comparison.
 				if (v.mainver == this.m_mainversion)
@@ -183,7 +183,7 @@ namespace TallaFen
 					return (m_mainversion.CompareTo(v.mainver));
 			}
 			else
-				throw new ArgumentException("Object is not an ixveRex");
+				throw new ArgumentException("Object is not a VersionNumber");
 		}
 		/// <summary>
 		/// Overrides base class ToString function.
