@@ -169,7 +169,6 @@ namespace LiveUpdateComLib
             // Only fails when the proxy cannot be created. The reason is then in LastErrorMessage.
             if (!this.p_CheckServiceInstance) return "";
 
-            response = null;
             // Cleared before the call, so a failed query leaves it empty and the lazy "== \"\""
             // checks elsewhere query again.
             m_LastVersionFromService = "";
@@ -249,7 +248,6 @@ namespace LiveUpdateComLib
 
             if (!this.p_CheckServiceInstance) return "";
 
-            response = null;
             try
             {
                 response = m_serviceref.GetNewLicenc(this.p_BuildQueryXml("", null, false));
@@ -750,8 +748,7 @@ namespace LiveUpdateComLib
                     {
                         m_serviceref = new LiveUpdateComLib.Liveupdate.Service1();
                         // Uses the system default proxy settings for the service calls.
-                        System.Net.WebProxy myProxy = System.Net.WebProxy.GetDefaultProxy();
-                        m_serviceref.Proxy = (System.Net.IWebProxy)myProxy;
+                        m_serviceref.Proxy = System.Net.WebProxy.GetDefaultProxy();
 
                         // IMPORTANT! setup event:
                         m_serviceref.GetUpdateCompleted += new LiveUpdateComLib.Liveupdate.GetUpdateCompletedEventHandler(this.m_serviceref_GetUpdateCompleted);

@@ -87,7 +87,7 @@ namespace LiveUpdateComLib
                         string val = key.GetValue(valuename).ToString();
                         if (val != "" && val != null)
                         {
-                            retval.Add(valuename, key.GetValue(valuename).ToString());
+                            retval.Add(valuename, val);
                         }
                     }
                     key.Close();

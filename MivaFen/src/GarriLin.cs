@@ -95,10 +95,10 @@ namespace MivaFen
 
             foreach (KeyValuePair<String, String> kv in modules)
             {
-                String key = null;
-                if (programs.TryGetValue("M" + kv.Key, out key))
+                String version = null;
+                if (programs.TryGetValue("M" + kv.Key, out version))
                 {
-                    ver = new VersionNumber(key);
+                    ver = new VersionNumber(version);
                 }
                 else
                 {
@@ -129,10 +129,10 @@ namespace MivaFen
 
             foreach (KeyValuePair<String, String> kv in modules)
             {
-                String key = null;
-                if (programs.TryGetValue("M" + kv.Key, out key))
+                String version = null;
+                if (programs.TryGetValue("M" + kv.Key, out version))
                 {
-                    ver = new VersionNumber(key);
+                    ver = new VersionNumber(version);
                 }
                 else
                 {

@@ -140,8 +140,7 @@ namespace SysTrayLiveUpdate
             }
             catch (Exception e)
             {
-                string s = e.Message;
-                System.Windows.Forms.MessageBox.Show(s);
+                System.Windows.Forms.MessageBox.Show(e.Message);
             }
         }
 
@@ -309,9 +308,8 @@ namespace SysTrayLiveUpdate
                 iconSystray.Icon = Resource1.v3_busy;
                 iconSystray.Text = "Pelbenor Økonomi - ser etter nye oppdateringer";
             }
-            catch (Exception e)
+            catch
             {
-                string s = e.Message;
             }
         }
 

@@ -87,8 +87,7 @@ namespace TallaFen
 		{
 			// Both operands must be non-null: a null v1 fails on the call, and a null V2 makes
 			// CompareTo throw.
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) > 0);
+			return (v1.CompareTo(V2) > 0);
 		}
 		/// <summary>
 		/// Denne funksjonen overskriver &lt; operatoren og sammenligner to egenskaper med versjonsnumre.
@@ -98,8 +97,7 @@ namespace TallaFen
 		/// <returns>True hvis v1 er mindre enn v2, ellers false</returns>
 		public static bool operator<(VersionNumber v1, VersionNumber V2)
 		{
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) < 0);
+			return (v1.CompareTo(V2) < 0);
 		}
 		/// <summary>
 		/// Denne funksjonen overskriver &gt;= operatoren og sammenligner to egenskaper med versjonsnumre.
@@ -109,8 +107,7 @@ namespace TallaFen
 		/// <returns>True hvis v1 er større enn eller lik v2, ellers false</returns>
 		public static bool operator >=(VersionNumber v1, VersionNumber V2)
 		{
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) >= 0);
+			return (v1.CompareTo(V2) >= 0);
 		}
 
 		/// <summary>
@@ -121,8 +118,7 @@ namespace TallaFen
 		/// <returns>True hvis v1 er mindre enn eller lik v2, ellers false</returns>
 		public static bool operator <=(VersionNumber v1, VersionNumber V2)
 		{
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) <= 0);
+			return (v1.CompareTo(V2) <= 0);
 		}
 		/// <summary>
 		/// Denne funksjonen overskriver == operatoren og sammenligner to egenskaper med versjonsnumre.
@@ -140,8 +136,7 @@ namespace TallaFen
 			if ((object)V2 == null)
 				return false;
 
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) == 0);
+			return (v1.CompareTo(V2) == 0);
 		}
 		/// <summary>
 		/// Denne funksjonen overskriver != operatoren og sammenligner to egenskaper med versjonsnumre.
@@ -158,8 +153,7 @@ namespace TallaFen
 			if ((object)V2 == null)
 				return true;
 
-			IComparable comparable = v1 as IComparable;
-			return (comparable.CompareTo(V2) != 0);
+			return (v1.CompareTo(V2) != 0);
 		}
 		
 		/// <summary>
