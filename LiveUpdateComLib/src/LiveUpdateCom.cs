@@ -310,7 +310,7 @@ namespace LiveUpdateComLib
             this.p_ResetErrors();
 
             string path = this.p_GetVersionRegKeyPath();
-            Dictionary<string, string> vers = Subroutines.GetLocaleKeyValues(path);
+            Dictionary<string, string> vers = Subroutines.GetLocalMachineKeyValues(path);
             if (vers == null)
                 return new Dictionary<string, string>();
             else
@@ -541,8 +541,8 @@ namespace LiveUpdateComLib
         /// <param name="e"></param>
         private void m_serviceref_GetUpdateCompleted(object sender, LiveUpdateComLib.Liveupdate.GetUpdateCompletedEventArgs e)
         {
-            bool     success = false;
-            string   aMsg    = "";
+            bool     success  = false;
+            string   setupURL = "";
 
             try
             {
@@ -556,14 +556,14 @@ namespace LiveUpdateComLib
                 if (nodeList != null)
                 {
                     if (nodeList.Count > 0)
-                        aMsg = nodeList.Item(0).InnerText;
+                        setupURL = nodeList.Item(0).InnerText;
                 }
 
                 // Check if setup url exists in pelbenor messages...
-                if (aMsg.Length > 0)
+                if (setupURL.Length > 0)
                     success = true;
 
-                m_lastSetupURL = aMsg;
+                m_lastSetupURL = setupURL;
 
                 // Check and wait if setup is locked on the server.
                 // Polls every 10 seconds until the server reports the setup as unlocked or timed out.
@@ -579,7 +579,7 @@ namespace LiveUpdateComLib
                     // on the wait. After an unlocked answer, success is whether a URL was found.
                     while (true)
                     {
-                        System.Xml.XmlNode lockStatus = m_serviceref.IsSetupLockedXML(aMsg);
+                        System.Xml.XmlNode lockStatus = m_serviceref.IsSetupLockedXML(setupURL);
                         if (lockStatus.SelectSingleNode("//Locked").InnerText == "True")
                         {
                             if (lockStatus.SelectSingleNode("//TimeOut").InnerText == "True")
@@ -595,7 +595,7 @@ namespace LiveUpdateComLib
                         }
                         else
                         {
-                            success = (aMsg.Length > 0);
+                            success = (setupURL.Length > 0);
                             break; // jump out when setup is unlocked.
                         }
                     } // wait for setup to be unlocked
@@ -863,7 +863,7 @@ namespace LiveUpdateComLib
             StringBuilder retXml = new StringBuilder(1020);
             string PelbenorKeyBaseLM = this.p_GetVersionRegKeyPath();
 
-            Dictionary<string, string> vers = Subroutines.GetLocaleKeyValues(PelbenorKeyBaseLM);
+            Dictionary<string, string> vers = Subroutines.GetLocalMachineKeyValues(PelbenorKeyBaseLM);
             if (includeEmptyModules)
             {
                 // Adds licensed modules missing locally with version "0.0.0", so the server is
@@ -878,8 +878,8 @@ namespace LiveUpdateComLib
                 }
             }
 
-            // GetLocaleKeyValues never returns null, so this fallback does not run in practice. An
-            // absent key instead produces no VERSION elements.
+            // GetLocalMachineKeyValues never returns null, so this fallback does not run in practice.
+            // An absent key instead produces no VERSION elements.
             if (vers == null)
             {
                 vers = new Dictionary<string,string>();

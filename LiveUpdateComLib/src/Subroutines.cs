@@ -64,10 +64,10 @@ namespace LiveUpdateComLib
         }
 
         /// <summary>
-        /// Get names and values from current locale. Common system locale is HKEY_LOCAL_MACHINE. Settings are not saved in hive.
+        /// Get names and values from the local machine, HKEY_LOCAL_MACHINE. Settings are not saved in hive.
         /// </summary>
         /// <returns></returns>
-        public static Dictionary<string, string> GetLocaleKeyValues(string path)
+        public static Dictionary<string, string> GetLocalMachineKeyValues(string path)
         {
             // Never returns null. A missing key or a read error gives an empty map.
             Dictionary<string, string> retval = new Dictionary<string,string>();

@@ -225,13 +225,13 @@ namespace SysTrayLiveUpdate
         /// The parameter is in seconds, for example 60 gives 60,000 ms. The timer is toggled so the
         /// countdown starts over.
         /// </summary>
-        private void p_SetLiveUpdateCheckInterval(int invervalSeconds)
+        private void p_SetLiveUpdateCheckInterval(int intervalSeconds)
         {
             try
             {
                 timerLiveUpdate.Enabled = false;
 
-                timerLiveUpdate.Interval = invervalSeconds * 1000;
+                timerLiveUpdate.Interval = intervalSeconds * 1000;
 
                 timerLiveUpdate.Enabled = true;
             }
